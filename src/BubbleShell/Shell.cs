@@ -4,6 +4,15 @@ using System.Linq;
 
 namespace BubbleShell
 {
+    /// <summary>How a printed line is coloured. Dim is another name for Hint.</summary>
+    internal enum LineKind { Normal, Echo, Hint, Warn, Error, Dim = Hint }
+
+    /// <summary>Runs a command. A non-null result keeps the command going over several frames.</summary>
+    internal delegate System.Collections.IEnumerator CommandRun(Shell shell, Args args);
+
+    /// <summary>The candidates for the word at index (0 is the first argument), given the words before it.</summary>
+    internal delegate IEnumerable<string> CommandComplete(Shell shell, Args args, int index);
+
     internal sealed class Command
     {
         public string Name;

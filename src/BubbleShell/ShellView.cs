@@ -181,6 +181,8 @@ namespace BubbleShell
             _fps.alignment = TMPro.TextAlignmentOptions.Center;
             _fps.textWrappingMode = TMPro.TextWrappingModes.NoWrap;
             Stretch(_fps.rectTransform);
+            // Hidden until Show has an fps text for it.
+            _fpsBox.gameObject.SetActive(false);
 
             _root.SetActive(false);
         }

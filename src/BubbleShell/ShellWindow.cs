@@ -941,8 +941,8 @@ internal sealed class ShellWindow : MonoBehaviour
                     + "// echo welcome back!\n");
                 return;
             }
-            // echo: false keeps autoexec's commands out of the output as typed lines.
-            _shell.RunText(File.ReadAllText(path), echo: false);
+            // Run as exec runs a file: not quietly, so what the commands print shows.
+            _shell.RunText(File.ReadAllText(path), false);
         }
         catch (Exception exception)
         {
