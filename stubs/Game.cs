@@ -201,10 +201,10 @@ public class PlayerFocusController : MonoBehaviour
         GetComponent<PlayerController>().AnimationState = 0;
     }
 
-    // The stand-up key.
+    // The stand-up key, which only your own player hears.
     private void Update()
     {
-        if (IsFocus && InputManager.I != null && InputManager.I.IsSpaceKeyDown) StopFocus();
+        if (IsFocus && GetComponent<PlayerController>().IsLocalPlayer && InputManager.I != null && InputManager.I.IsSpaceKeyDown) StopFocus();
     }
 }
 

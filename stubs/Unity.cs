@@ -894,14 +894,9 @@ namespace UnityEngine.EventSystems
 
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene
-    {
-        public string name { get; internal set; }
-    }
-
+    // The plug-in only names this namespace.
     public static class SceneManager
     {
-        public static Scene GetActiveScene() => new Scene { name = "Main" };
     }
 }
 

@@ -191,7 +191,7 @@ public sealed class HostExample
         {
             var rect = (RectTransform)panel.transform;
             screen["console"] = $"console: {rect.sizeDelta.y - rect.anchoredPosition.y:0} of {rect.sizeDelta.y:0} px shown, opacity {panel.color.a:0.00}, "
-                                + $"{images.Count(i => i.name == "Bubble")} bubbles";
+                                + $"{images.Count(i => i.name == "Bubble")} bubbles, {Font()}";
             screen["title"] = "title  | " + Read("Title");
             screen["output"] = string.Concat((Read("Output") ?? "").Split('\n').Select(row => "output | " + row + "\n")).TrimEnd('\n');
             screen["input"] = "input  | " + InputLine();
@@ -200,6 +200,15 @@ public sealed class HostExample
         screen["gui"] = string.Join("\n", GUI.Items.Select(i =>
             $"gui: {i.Kind} {i.Text} at {i.Rect.x:0},{i.Rect.y:0} {i.Rect.width:0}x{i.Rect.height:0}"));
         return screen;
+    }
+
+    /// The output's font and size, and the font it falls back to.
+    private static string Font()
+    {
+        var output = Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsSortMode.None).First(t => t.name == "Output");
+        var font = output.font;
+        var fallback = font != null ? font.fallbackFontAssetTable.FirstOrDefault() : null;
+        return $"font {(font != null ? font.name : "(none)")}{(fallback != null ? " then " + fallback.name : "")} at {output.fontSize:0}";
     }
 
     /// The input line, with | where the caret is while it is drawn.
@@ -223,7 +232,8 @@ public sealed class HostExample
         {
             if (_shown.TryGetValue(section.Key, out var before) && before == section.Value) continue;
             _shown[section.Key] = section.Value;
-            if (section.Value.Length > 0) changes.Append(section.Value).Append('\n');
+            var shown = section.Key == "output" && before != null ? NewRows(before.Split('\n'), section.Value.Split('\n')) : section.Value;
+            if (shown.Length > 0) changes.Append(shown).Append('\n');
         }
         var chat = Object.FindAnyObjectByType<ChatChannel>();
         if (chat != null)
@@ -232,6 +242,15 @@ public sealed class HostExample
             _chatShown = chat.Messages.Count;
         }
         return changes.ToString();
+    }
+
+    /// The rows that scrolled in at the bottom, or all of them when the old ones changed.
+    private static string NewRows(string[] before, string[] now)
+    {
+        for (var kept = Math.Min(before.Length, now.Length); kept > 0; kept--)
+            if (before.Skip(before.Length - kept).SequenceEqual(now.Take(kept)))
+                return string.Join("\n", now.Skip(kept));
+        return string.Join("\n", now);
     }
 
     /// Each player, the activities and the chat log.

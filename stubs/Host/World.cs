@@ -13,8 +13,12 @@ public static class World
 
     public static GameObject Root { get; private set; }
 
+    /// The font of the game's name tags.
+    public static readonly TMP_FontAsset GameFont = ScriptableObject.CreateInstance<TMP_FontAsset>();
+
     public static void Build()
     {
+        GameFont.name = "Game Font";
         Root = new GameObject("World");
         // The game's managers; InputManager first, so the rest read this frame's keys.
         Root.AddComponent<InputManager>();
@@ -98,6 +102,7 @@ public static class World
         player.IsLocalPlayer = local;
         var tag = Child("NameTag", body).AddComponent<TextMeshProUGUI>();
         tag.text = name;
+        tag.font = GameFont;
         player.PlayerNameText = tag;
         Child("Head", Child("Armature", Child("Model", body)));
         SteamFriends.Meet(new CSteamID(id), steamName);
