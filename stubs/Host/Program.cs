@@ -80,7 +80,9 @@ public sealed class HostExample
             case ":wait": Frames(float.Parse(rest, CultureInfo.InvariantCulture)); break;
             case ":mouse": Mouse(words); break;
             case ":click":
+                // The mouse comes to rest there a frame before the button goes down, as a hand does.
                 Mouse(words);
+                Frames(FrameSeconds);
                 Press(KeyCode.Mouse0, "");
                 break;
             case ":wheel":

@@ -44,15 +44,15 @@ public static class World
         // The reading corner, around the desk.
         Box("Reading Corner", new Vector3(3, 1, 2), new Vector3(6, 3, 6), true);
         Activity("Desk", FocusType.Write, new Vector3(3, 0, 2), false);
-        var bench = Activity("Bench", FocusType.Read, new Vector3(12, 0.5f, 5), true);
-        Activity("Armchair", FocusType.Read, new Vector3(-4, 0, -3), false);
+        Activity("Bench", FocusType.Read, new Vector3(12, 0.5f, 5), true);
+        var armchair = Activity("Armchair", FocusType.Read, new Vector3(-4, 0.4f, -3), false);
         Activity("Easel", FocusType.Draw, new Vector3(8, 0, -6), false);
 
         var pip = Player("Pip", "Pip", Me, new Vector3(0, 0, 0), true);
         pip.gameObject.AddComponent<PlayerAreaChecker>();
         pip.gameObject.AddComponent<EmoteController>().Emotes.AddRange(new[] { "wave", "dance", "clap", "cheer", "laugh", "shrug", "bow", "heart" });
-        var mira = Player("<color=#FF88AA>Mira</color> <b>✿", "Mira", Mira, new Vector3(12, 0.5f, 5), false);
-        mira.GetComponent<PlayerFocusController>().StartFocus(bench);
+        var mira = Player("<color=#FF88AA>Mira</color> <b>✿", "Mira", Mira, new Vector3(-4, 0.4f, -3), false);
+        mira.GetComponent<PlayerFocusController>().StartFocus(armchair);
         Player("Juniper", "Juniper", Juniper, new Vector3(-6, 0, 8), false).transform.eulerAngles = new Vector3(0, 90, 0);
         SteamMatchmaking.SetLobbyOwner(Lobby, new CSteamID(Mira));
     }
