@@ -113,17 +113,29 @@ public class ShellJobTests
     [Fact]
     public void Bound_keys_fire_in_the_game_with_warnings_but_not_while_chatting_or_in_a_menu()
     {
-        var run = HostRun.Run(":key BackQuote", "bind g \"emote 3\"", "bind e echo interact", "bind BackQuote echo x", "bind 300 x", ":key Escape",
+        var run = HostRun.Run(":key BackQuote", "bind g \"emote 3\"", "bind e echo interact", "bind BackQuote echo x", ":key Escape",
             ":key G", ":world", ":key Return", ":key E", ":key Escape", ":menu", ":key E", ":menu", ":key E", ":key BackQuote", "unbind e", "binds");
         Assert.Contains("output | g = emote 3", run[1]);
         Assert.Contains("The game uses e too (Interact), so both happen.", run[2]);
         Assert.Contains("That's the console's own key, so the bind won't run.", run[3]);
-        Assert.Contains("There's no key called 300.", run[4]);
-        Assert.Contains("Pip at 0.0 0.0 0.0, facing 0, head 1, body 1, standing, emote clap", run[7]);
-        Assert.Contains("output | interact\n", run[15]);
+        Assert.Contains("Pip at 0.0 0.0 0.0, facing 0, head 1, body 1, standing, emote clap", run[6]);
+        Assert.Contains("output | interact\n", run[14]);
         Assert.Single(System.Text.RegularExpressions.Regex.Matches(run.All, "output \\| interact"));
-        Assert.Contains("output | e does nothing now.", run[16]);
-        Assert.Contains("output | backquote = echo x\noutput | g = emote 3", run[17]);
+        Assert.Contains("output | e does nothing now.", run[15]);
+        Assert.Contains("output | backquote = echo x\noutput | g = emote 3", run[16]);
+    }
+
+    [Fact]
+    public void Key_names_take_digits_words_and_punctuation()
+    {
+        var run = HostRun.Run(":key BackQuote", "bind 5 x", "bind Enter x", "bind ctrl x", "bind [ x", "bind KEYPAD1 x", "bind 300 x", "bind f2+ x");
+        Assert.Contains("output | alpha5 = x", run[1]);
+        Assert.Contains("output | return = x", run[2]);
+        Assert.Contains("output | leftcontrol = x", run[3]);
+        Assert.Contains("output | leftbracket = x", run[4]);
+        Assert.Contains("output | keypad1 = x", run[5]);
+        Assert.Contains("There's no key called 300.", run[6]);
+        Assert.Contains("There's no key called f2+.", run[7]);
     }
 
     [Fact]
