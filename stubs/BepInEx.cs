@@ -32,14 +32,12 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 
     public static class Paths
     {
         public static string BepInExRootPath { get; private set; } = Path.GetFullPath("BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
 
         public static void SetRoot(string root) => BepInExRootPath = Path.GetFullPath(root);
     }
@@ -78,7 +76,7 @@ namespace BepInEx.Bootstrap
                 .Select(t => (Type: t, Info: new PluginInfo { Metadata = t.GetCustomAttribute<BepInPlugin>(), Location = t.Assembly.Location }))
                 .ToList();
             foreach (var plugin in found) PluginInfos[plugin.Info.Metadata.GUID] = plugin.Info;
-            foreach (var plugin in found) plugin.Info.Instance = (BaseUnityPlugin)manager.AddComponent(plugin.Type);
+            foreach (var plugin in found) manager.AddComponent(plugin.Type);
         }
     }
 }
@@ -170,11 +168,9 @@ namespace BepInEx.Configuration
     {
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
-            Description = description;
             AcceptableValues = acceptableValues;
         }
 
-        public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
     }
 

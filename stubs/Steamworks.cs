@@ -18,7 +18,6 @@ namespace Steamworks
         public bool Equals(CSteamID other) => m_SteamID == other.m_SteamID;
         public override bool Equals(object obj) => obj is CSteamID other && Equals(other);
         public override int GetHashCode() => m_SteamID.GetHashCode();
-        public override string ToString() => m_SteamID.ToString();
     }
 
     public static class SteamUser

@@ -13,27 +13,26 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61,
+        HideAndDontSave = 61,
     }
 
-    public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
+    public enum FindObjectsSortMode { None = 0 }
 
     public enum SendMessageOptions { RequireReceiver = 0, DontRequireReceiver = 1 }
 
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+    public enum RenderMode { ScreenSpaceOverlay = 0 }
 
     public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
 
     public enum TextureFormat { Alpha8 = 1, RGBA32 = 4 }
 
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
+    public enum FilterMode { Point = 0, Bilinear = 1 }
 
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
+    public enum TextureWrapMode { Clamp = 1 }
 
-    public enum SpriteMeshType { FullRect = 0, Tight = 1 }
+    public enum SpriteMeshType { FullRect = 0 }
 
-    public enum EventType { MouseDown = 0, MouseUp = 1, Repaint = 7, Layout = 8, Used = 12 }
+    public enum EventType { MouseDown = 0, Repaint = 7, Used = 12 }
 
     public enum KeyCode
     {
@@ -60,15 +59,12 @@ namespace UnityEngine
     public static class Mathf
     {
         public const float Deg2Rad = (float)(Math.PI / 180.0);
-        public const float Rad2Deg = (float)(180.0 / Math.PI);
 
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
         public static int Max(int a, int b) => a > b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b;
-        public static int Min(int a, int b) => a < b ? a : b;
         public static float Min(float a, float b) => a < b ? a : b;
-        public static int Abs(int value) => Math.Abs(value);
         public static float Abs(float value) => Math.Abs(value);
         public static float Round(float value) => (float)Math.Round(value);
         public static int RoundToInt(float value) => (int)Math.Round(value);
@@ -106,15 +102,6 @@ namespace UnityEngine
 
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
-        public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-        public static Vector2 operator *(float d, Vector2 a) => a * d;
-        public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
-        public static bool operator ==(Vector2 a, Vector2 b) => (a.x - b.x) * (a.x - b.x) + (a.y - b.y) * (a.y - b.y) < 1e-10f;
-        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-
-        public override bool Equals(object other) => other is Vector2 v && x.Equals(v.x) && y.Equals(v.y);
-        public override int GetHashCode() => (x, y).GetHashCode();
     }
 
     public struct Vector3
@@ -127,8 +114,6 @@ namespace UnityEngine
         public static Vector3 one => new Vector3(1, 1, 1);
         public static Vector3 up => new Vector3(0, 1, 0);
         public static Vector3 down => new Vector3(0, -1, 0);
-        public static Vector3 right => new Vector3(1, 0, 0);
-        public static Vector3 forward => new Vector3(0, 0, 1);
 
         public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
         public Vector3 normalized => magnitude > 1e-5f ? this / magnitude : zero;
@@ -138,16 +123,8 @@ namespace UnityEngine
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator *(float d, Vector3 a) => a * d;
         public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
-        // Equal when closer than 1e-5, as in Unity.
-        public static bool operator ==(Vector3 a, Vector3 b) => (a - b).magnitude < 1e-5f;
-        public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
-
-        public override bool Equals(object other) => other is Vector3 v && x.Equals(v.x) && y.Equals(v.y) && z.Equals(v.z);
-        public override int GetHashCode() => (x, y, z).GetHashCode();
     }
 
     public struct Rect
@@ -156,15 +133,14 @@ namespace UnityEngine
 
         public static Rect zero => new Rect(0, 0, 0, 0);
 
-        public float x { get; set; }
-        public float y { get; set; }
-        public float width { get; set; }
-        public float height { get; set; }
+        public float x { get; }
+        public float y { get; }
+        public float width { get; }
+        public float height { get; }
         public float xMin => x;
         public float yMin => y;
         public float xMax => x + width;
         public float yMax => y + height;
-        public Vector2 position => new Vector2(x, y);
         public Vector2 size => new Vector2(width, height);
 
         public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
@@ -178,7 +154,6 @@ namespace UnityEngine
 
         public static Color clear => new Color(0, 0, 0, 0);
         public static Color white => new Color(1, 1, 1, 1);
-        public static Color black => new Color(0, 0, 0, 1);
 
         public Color linear => new Color((float)Math.Pow(r, 2.2), (float)Math.Pow(g, 2.2), (float)Math.Pow(b, 2.2), a);
 
@@ -375,11 +350,6 @@ namespace UnityEngine
         public override string name
         {
             get => gameObject != null ? gameObject.name : base.name;
-            set
-            {
-                if (gameObject != null) gameObject.name = value;
-                else base.name = value;
-            }
         }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
@@ -414,8 +384,7 @@ namespace UnityEngine
         {
         }
 
-        public Transform parent { get => _parent; set => SetParent(value, true); }
-        public int childCount => Children.Count;
+        public Transform parent { get => _parent; }
         public Vector3 localPosition { get; set; }
         public Vector3 localScale { get; set; } = Vector3.one;
         public Vector3 eulerAngles { get; set; }
@@ -428,8 +397,6 @@ namespace UnityEngine
 
         // From the yaw alone: 0 gives (1, 0, 0), 90 gives (0, 0, -1).
         public Vector3 right => new Vector3(Mathf.Cos(eulerAngles.y * Mathf.Deg2Rad), 0, -Mathf.Sin(eulerAngles.y * Mathf.Deg2Rad));
-
-        public Transform GetChild(int index) => Children[index];
 
         public void SetParent(Transform parent, bool worldPositionStays = true)
         {
@@ -516,13 +483,6 @@ namespace UnityEngine
             Array.Copy(colors, _pixels, colors.Length);
         }
 
-        public Color GetPixel(int x, int y) => _pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x >= 0 && y >= 0 && x < width && y < height) _pixels[y * width + x] = color;
-        }
-
         public void Apply()
         {
         }
@@ -562,7 +522,7 @@ namespace UnityEngine
 
     public class BoxCollider : Collider
     {
-        public Vector3 center { get; set; }
+        public Vector3 center { get; }
         public Vector3 size { get; set; } = Vector3.one;
 
         internal void Bounds(out Vector3 min, out Vector3 max)
@@ -584,7 +544,6 @@ namespace UnityEngine
     {
         public Vector3 point { get; internal set; }
         public float distance { get; internal set; }
-        public Collider collider { get; internal set; }
     }
 
     // Live, active, enabled BoxColliders only. Layers are not modelled: masks are ignored.
@@ -634,7 +593,7 @@ namespace UnityEngine
                 if (near <= far && near >= 0f && near <= maxDistance && (!hit || near < hitInfo.distance))
                 {
                     hit = true;
-                    hitInfo = new RaycastHit { point = origin + dir * near, distance = near, collider = box };
+                    hitInfo = new RaycastHit { point = origin + dir * near, distance = near };
                 }
             }
             return hit;
@@ -661,7 +620,6 @@ namespace UnityEngine
         public static double unscaledTimeAsDouble { get; private set; }
         public static float unscaledTime => (float)unscaledTimeAsDouble;
         public static float unscaledDeltaTime { get; private set; }
-        public static float time => unscaledTime;
         public static float deltaTime => unscaledDeltaTime;
         public static int frameCount { get; private set; }
 
@@ -710,7 +668,6 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Held.Contains(key) && !HeldBefore.Contains(key);
         public static bool GetKeyUp(KeyCode key) => !Held.Contains(key) && HeldBefore.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
 
         internal static void EndFrame()
@@ -725,7 +682,7 @@ namespace UnityEngine
     public static class GUIUtility
     {
         public static string systemCopyBuffer { get; set; } = "";
-        public static int keyboardControl { get; set; }
+        public static int keyboardControl { get; }
     }
 
     // Nothing is drawn: each call is kept in Items (cleared every frame) for the host to show.
@@ -733,21 +690,17 @@ namespace UnityEngine
     {
         public struct Item
         {
-            public string Kind;   // "texture", "label" or "box"
+            public string Kind;   // "texture" or "box"
             public Rect Rect;
             public string Text;   // a texture's name for "texture"
-            public Color Color;
         }
 
         public static readonly List<Item> Items = new List<Item>();
 
-        public static Color color { get; set; } = Color.white;
-
         public static void DrawTexture(Rect position, Texture image) => Record("texture", position, image != null ? image.name : null);
-        public static void Label(Rect position, string text) => Record("label", position, text);
         public static void Box(Rect position, string text) => Record("box", position, text);
 
-        private static void Record(string kind, Rect rect, string text) => Items.Add(new Item { Kind = kind, Rect = rect, Text = text, Color = color });
+        private static void Record(string kind, Rect rect, string text) => Items.Add(new Item { Kind = kind, Rect = rect, Text = text });
     }
 
     public sealed class Event
@@ -756,7 +709,7 @@ namespace UnityEngine
 
         public EventType type { get; set; }
         public Vector2 mousePosition { get; set; }
-        public int button { get; set; }
+        public int button { get; }
 
         public void Use() => type = EventType.Used;
     }
@@ -884,11 +837,9 @@ namespace UnityEngine.EventSystems
 {
     public class EventSystem : MonoBehaviour
     {
-        public static EventSystem current { get; set; }
+        public static EventSystem current { get; }
 
-        public GameObject currentSelectedGameObject { get; private set; }
-
-        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
+        public GameObject currentSelectedGameObject { get; }
     }
 }
 
@@ -914,9 +865,8 @@ namespace UnityEngine.TextCore.LowLevel
     // The 0x10000 bit marks the colour modes.
     public enum GlyphRenderMode
     {
-        SMOOTH_HINTED = 4121, SMOOTH = 4117, RASTER_HINTED = 4122, RASTER = 4118,
-        SDF = 4134, SDF8 = 8233, SDF16 = 16425, SDF32 = 32809, SDFAA_HINTED = 4169, SDFAA = 4165,
-        COLOR = 69632, COLOR_HINTED = 69636,
+        SDFAA = 4165,
+        COLOR_HINTED = 69636,
     }
 }
 
@@ -963,7 +913,6 @@ namespace TMPro
 
     public struct TMP_CharacterInfo
     {
-        public char character;
         public bool isVisible;
         public float origin;
         public float xAdvance;
@@ -1046,7 +995,7 @@ namespace TMPro
                 bool shows = !char.IsWhiteSpace(c) && !char.IsControl(c);
                 characters.Add(new TMP_CharacterInfo
                 {
-                    character = c, isVisible = shows, origin = x, xAdvance = c == '\n' ? x : x + advance,
+                    isVisible = shows, origin = x, xAdvance = c == '\n' ? x : x + advance,
                     vertexIndex = visible * 4, color = color, fontAsset = font,
                 });
                 x = c == '\n' ? 0f : x + advance;
