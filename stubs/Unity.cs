@@ -556,7 +556,7 @@ namespace UnityEngine
             foreach (BoxCollider box in Boxes(queryTriggerInteraction))
             {
                 box.Bounds(out Vector3 min, out Vector3 max);
-                        float lo = 0f, hi = 1f;
+                float lo = 0f, hi = 1f;
                 for (int i = 0; i < 60; i++)
                 {
                     float a = lo + (hi - lo) / 3f, b = hi - (hi - lo) / 3f;

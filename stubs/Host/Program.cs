@@ -90,7 +90,12 @@ public sealed class HostExample
                 Frames(FrameSeconds);
                 break;
             case ":paste": GUIUtility.systemCopyBuffer = rest; break;
-            case ":menu": Toggle(ref MonoSingleton<UIManager>.I.IsMenuOpen, "a game menu"); break;
+            case ":menu":
+                var ui = MonoSingleton<UIManager>.I;
+                if (ui == null) return "(no game menus outside a world)\n";
+                ui.IsMenuOpen = !ui.IsMenuOpen;
+                extra = $"(a game menu: {(ui.IsMenuOpen ? "open" : "closed")})\n";
+                break;
             case ":leave": World.Leave(); break;
             case ":join": World.Build(); break;
             case ":hide": extra = Flag("OnTogetherMods.PanelStack.Hidden", "the mods' panels hidden"); break;
@@ -154,12 +159,6 @@ public sealed class HostExample
     private static void Mouse(string[] words) =>
         Input.mousePosition = new Vector3(float.Parse(words[0], CultureInfo.InvariantCulture),
             UnityEngine.Screen.height - float.Parse(words[1], CultureInfo.InvariantCulture), 0);
-
-    private static void Toggle(ref bool flag, string what)
-    {
-        flag = !flag;
-        Console.WriteLine($"({what}: {(flag ? "on" : "off")})");
-    }
 
     private static string Flag(string key, string what)
     {
