@@ -911,6 +911,12 @@ namespace TMPro
         }
     }
 
+    // TMP's settings asset: the font a new text object gets; the host sets it.
+    public static class TMP_Settings
+    {
+        public static TMP_FontAsset defaultFontAsset { get; set; }
+    }
+
     public struct TMP_CharacterInfo
     {
         public bool isVisible;
@@ -958,7 +964,7 @@ namespace TMPro
             }
         }
 
-        public TMP_FontAsset font { get; set; }
+        public TMP_FontAsset font { get; set; } = TMP_Settings.defaultFontAsset;
         public float fontSize { get; set; } = 36f;
         public float lineSpacing { get; set; }
         public bool richText { get; set; } = true;

@@ -13,12 +13,13 @@ public static class World
 
     public static GameObject Root { get; private set; }
 
-    /// The font of the game's name tags.
+    /// The game's font: its name tags', and the one a new text object gets.
     public static readonly TMP_FontAsset GameFont = ScriptableObject.CreateInstance<TMP_FontAsset>();
 
     public static void Build()
     {
         GameFont.name = "Game Font";
+        TMP_Settings.defaultFontAsset = GameFont;
         Root = new GameObject("World");
         // The game's managers; InputManager first, so the rest read this frame's keys.
         Root.AddComponent<InputManager>();

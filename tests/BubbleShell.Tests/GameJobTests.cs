@@ -196,7 +196,7 @@ public class GameJobTests
         Assert.Contains("Press F2 (or click the bubble icon)", run.Start);
         Assert.DoesNotContain("BubbleShell", Regex.Match(run.Start, "gui: .*").Value + run[2]);
         Assert.DoesNotContain("console:", run[0]);
-        Assert.Contains("console: 972 of 972 px shown, opacity 0.50, 0 bubbles, font (none) at 27", run[2]);
+        Assert.Contains("console: 972 of 972 px shown, opacity 0.50, 0 bubbles, font Game Font at 27", run[2]);
     }
 
     [Fact]
