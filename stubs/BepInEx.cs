@@ -105,6 +105,10 @@ namespace BepInEx.Configuration
         private readonly Dictionary<string, Dictionary<string, string>> _values =
             new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
 
+        // The entries bound so far, in order.
+        private readonly List<(string Section, string Key, ConfigDescription Description, Func<object> Value)> _bound =
+            new List<(string Section, string Key, ConfigDescription Description, Func<object> Value)>();
+
         public ConfigFile(string configPath)
         {
             ConfigFilePath = configPath;
@@ -130,6 +134,7 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
             var entry = new ConfigEntry<T>(defaultValue, configDescription);
+            _bound.Add((section, key, configDescription, () => entry.Value));
             if (_values.TryGetValue(section, out var keys) && keys.TryGetValue(key, out var text))
             {
                 try { entry.Value = (T)Parse(text, typeof(T)); }
@@ -138,8 +143,37 @@ namespace BepInEx.Configuration
                     Console.WriteLine($"[Warning:BepInEx] {key} = {text} in {ConfigFilePath} isn't a {typeof(T).Name}; the default stays.");
                 }
             }
+            else Save();
             return entry;
         }
+
+        // As BepInEx does when the file lacks a bound entry: every bound entry under its section,
+        // its description and range as comments, then what the file gave that nothing bound.
+        private void Save()
+        {
+            var lines = new List<string>();
+            foreach (var section in _bound.Select(b => b.Section).Concat(_values.Keys).Distinct(StringComparer.OrdinalIgnoreCase))
+            {
+                lines.Add($"[{section}]");
+                var bound = _bound.Where(b => string.Equals(b.Section, section, StringComparison.OrdinalIgnoreCase)).ToList();
+                foreach (var entry in bound)
+                {
+                    lines.Add("");
+                    lines.Add("## " + entry.Description.Description);
+                    if (entry.Description.AcceptableValues != null) lines.Add("# " + entry.Description.AcceptableValues.ToDescriptionString());
+                    lines.Add($"{entry.Key} = {Format(entry.Value())}");
+                }
+                if (_values.TryGetValue(section, out var keys))
+                    foreach (var pair in keys.Where(p => !bound.Any(b => string.Equals(b.Key, p.Key, StringComparison.OrdinalIgnoreCase))))
+                        lines.Add($"{pair.Key} = {pair.Value}");
+                lines.Add("");
+            }
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
+            File.WriteAllLines(ConfigFilePath, lines);
+        }
+
+        private static string Format(object value) =>
+            value is bool flag ? (flag ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture);
 
         private static object Parse(string text, Type type) =>
             type.IsEnum ? Enum.Parse(type, text, true) : Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
@@ -168,15 +202,18 @@ namespace BepInEx.Configuration
     {
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
+            Description = description;
             AcceptableValues = acceptableValues;
         }
 
+        public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
     }
 
     public abstract class AcceptableValueBase
     {
         public abstract object Clamp(object value);
+        public abstract string ToDescriptionString();
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
@@ -192,5 +229,8 @@ namespace BepInEx.Configuration
 
         public override object Clamp(object value) =>
             MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
+
+        public override string ToDescriptionString() =>
+            string.Format(CultureInfo.InvariantCulture, "Acceptable value range: From {0} to {1}", MinValue, MaxValue);
     }
 }

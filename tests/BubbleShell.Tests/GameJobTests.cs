@@ -186,12 +186,19 @@ public class GameJobTests
     }
 
     [Fact]
-    public void Settings_come_from_the_config_file_within_their_ranges()
+    public void Settings_are_written_at_the_first_start_and_read_within_their_ranges()
     {
         var root = HostRun.NewRoot();
-        HostRun.Config(root);
-        File.WriteAllText(Path.Combine(root, "config", "cylatec.ontogether.bubbleshell.cfg"),
-            "[Keys]\nConsoleKey = F2\n[Look]\nHeight = 0.95\nOpacity = 0.5\nTextScale = 3\nPixelFont = false\nBubbles = false\nShowIcon = false\n");
+        var file = Path.Combine(root, "config", "cylatec.ontogether.bubbleshell.cfg");
+        HostRun.In(root);
+        var written = File.ReadAllText(file);
+        Assert.StartsWith("[Keys]\n\n## Opens and closes the console.", written);
+        Assert.Contains("[Look]\n\n## How far down the console drops, as a part of the screen's height (0.4 = 40%).\n"
+            + "# Acceptable value range: From 0.2 to 0.9\nHeight = 0.4\n", written);
+        Assert.Equal(7, Regex.Matches(written, "^\\w+ = ", RegexOptions.Multiline).Count);
+        File.WriteAllText(file, written.Replace("ConsoleKey = BackQuote", "ConsoleKey = F2").Replace("Height = 0.4", "Height = 0.95")
+            .Replace("Opacity = 0.85", "Opacity = 0.5").Replace("TextScale = 0", "TextScale = 3").Replace("PixelFont = true", "PixelFont = false")
+            .Replace("Bubbles = true", "Bubbles = false").Replace("ShowIcon = true", "ShowIcon = false"));
         var run = HostRun.In(root, ":key BackQuote", ":key F2", ":wait 0.3");
         Assert.Contains("Press F2 (or click the bubble icon)", run.Start);
         Assert.DoesNotContain("BubbleShell", Regex.Match(run.Start, "gui: .*").Value + run[2]);
