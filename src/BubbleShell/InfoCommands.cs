@@ -126,9 +126,9 @@ namespace BubbleShell
 
             string name = SteamMatchmaking.GetLobbyData(lobby, "Name") ?? "";
             int players = SteamMatchmaking.GetNumLobbyMembers(lobby);
-            // The member limit counts the host, so a limit of 8 shows 7 seats. Math.Max keeps at
-            // least 1: a limit of 0 would give -1, but shows 1.
-            int seats = Math.Max(1, SteamMatchmaking.GetLobbyMemberLimit(lobby) - 1); // minus the host
+            // The member limit counts the host, as the player count does, so a full lobby of 8
+            // shows 8 of 8. Math.Max keeps at least 1: a limit of 0 shows 1.
+            int seats = Math.Max(1, SteamMatchmaking.GetLobbyMemberLimit(lobby));
             var host = SteamMatchmaking.GetLobbyOwner(lobby);
             string hostName = host == SteamUser.GetSteamID() ? "you" : SteamFriends.GetFriendPersonaName(host);
             // Lobby data comes back as text, "t" for yes and "f" for no.

@@ -88,7 +88,7 @@ public class GameJobTests
     {
         var run = HostRun.Run(":key BackQuote", "mods", "session", "net", "version");
         Assert.Contains("output | o Bubble Shell 0.1.0\noutput |   Sticky Notes 1.2.0\noutput | 2 mods loaded, 1 of them Dorsavio Scripts.", run[1]);
-        Assert.Contains("output | Name: Cozy Study Room\noutput | Players: 3 of 7\noutput | Host: Mira\noutput | In the session list: yes\noutput | Steam lobby 900001", run[2]);
+        Assert.Contains("output | Name: Cozy Study Room\noutput | Players: 3 of 8\noutput | Host: Mira\noutput | In the session list: yes\noutput | Steam lobby 900001", run[2]);
         Assert.Matches("output | You're a guest: the host's game runs the session.\noutput | Ping to the host: 45 ms\noutput | 30 network ticks a second, now at tick [1-9]", run[3]);
         Assert.Contains("output | Bubble Shell 0.1.0\noutput | On-Together host example, Unity stand-in, BepInEx", run[4]);
     }
