@@ -511,9 +511,15 @@ namespace BubbleShell
             options = matches;
 
             var common = CommonPrefix(matches);
+            // The shared part is written as Quote writes a word but left open, without the closing
+            // quote, so a part with a space, or one typed after a quote, stays one word as typing
+            // goes on.
+            var open = Quote(common);
+            if (open[0] == '"') open = open.Substring(0, open.Length - 1);
+            else if (head.Length < input.Length && input[head.Length] == '"') open = "\"" + open;
             // The shared part is added only if it goes past what was typed, and it keeps the first
             // sorted match's casing.
-            return common.Length > partial.Length ? head + common : input;
+            return common.Length > partial.Length ? head + open : input;
         }
 
         /// <summary>
