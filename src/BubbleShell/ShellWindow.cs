@@ -311,8 +311,9 @@ internal sealed class ShellWindow : MonoBehaviour
                 Close();
             }
 
-            // The flag is set before running and never reset here, so autoexec runs once for this
-            // window, after the player's movement exists.
+            // The flag is set before running and cleared outside a world, so autoexec runs once each
+            // time you join, after the player's movement exists.
+            if (!playing) _ranAutoexec = false;
             if (playing && !_ranAutoexec && Game.MyMovement != null)
             {
                 _ranAutoexec = true;
