@@ -139,12 +139,12 @@ internal static class BasicCommands
             if (cmds.Count == 0) continue;
             // Group names can come from other mods, so they are escaped before going into rich
             // text.
-            shell.PrintRich(Shell.Colored("#E0FFFA", Shell.Escape(group)));
+            shell.PrintRich(Shell.Colored(Shell.BrightColor, Shell.Escape(group)));
             shell.Print("  " + string.Join("  ", cmds.Select(c => c.Name)));
         }
         if (shell.Aliases.Count > 0)
         {
-            shell.PrintRich(Shell.Colored("#E0FFFA", "Your aliases"));
+            shell.PrintRich(Shell.Colored(Shell.BrightColor, "Your aliases"));
             shell.Print("  " + string.Join("  ", shell.Aliases.Keys));
         }
         shell.Hint("help <command> tells you more. Tab finishes words, ↑ ↓ go through what you typed, Ctrl+C stops things.");

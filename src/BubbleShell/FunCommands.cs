@@ -158,11 +158,11 @@ internal static class FunCommands
                 yield return 0.04f + Dice.Next(8) * 0.01f;
                 // The target comes from what the player typed, so the bar text is escaped before
                 // it is coloured.
-                shell.SetLine(line, Shell.Colored("#8FE3D9", Shell.Escape(Bar(step, filled))));
+                shell.SetLine(line, Shell.Colored(Shell.TextColor, Shell.Escape(Bar(step, filled))));
             }
         }
         yield return 0.3f;
-        shell.PrintRich(Shell.Colored("#E0FFFA", "ACCESS GRANTED"));
+        shell.PrintRich(Shell.Colored(Shell.BrightColor, "ACCESS GRANTED"));
         yield return 0.8f;
         shell.Hint("...just kidding. Nothing was hacked. It's a cozy game.");
     }
@@ -187,7 +187,7 @@ internal static class FunCommands
         for (int x = columns; x > -width; x--)
         {
             for (int i = 0; i < Train.Length; i++)
-                shell.SetLine(top + i, Shell.Colored("#8FE3D9", Shell.Escape(Place(Train[i], x, columns))));
+                shell.SetLine(top + i, Shell.Colored(Shell.TextColor, Shell.Escape(Place(Train[i], x, columns))));
             yield return 0.035f;
         }
         // Once the train has gone, its rows are blanked rather than left as empty space.

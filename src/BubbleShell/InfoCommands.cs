@@ -92,8 +92,8 @@ namespace BubbleShell
                 string host_ = p.SteamId != 0 && p.SteamId == host ? " (host)" : "";
                 // Only the fixed-width prefix is escaped. p.Name is appended as it is, so it must
                 // already be rich text. The widths give, for example, " 3    13 m  sitting ".
-                shell.PrintRich(Shell.Colored("#8FE3D9", Shell.Escape($"{n,2}  {distance,6}  {seat,-8}"))
-                    + p.Name + Shell.Colored("#5FA39E", host_));
+                shell.PrintRich(Shell.Colored(Shell.TextColor, Shell.Escape($"{n,2}  {distance,6}  {seat,-8}"))
+                    + p.Name + Shell.Colored(Shell.DimColor, host_));
                 n++;
             }
             return null;
@@ -138,7 +138,7 @@ namespace BubbleShell
             // therefore reads as listed and not asking.
             bool asks = SteamMatchmaking.GetLobbyData(lobby, "request") == "t";
 
-            shell.PrintRich(Shell.Colored("#8FE3D9", "Name: ") + Shell.Colored("#E0FFFA", Game.ConsoleName(name)));
+            shell.PrintRich(Shell.Colored(Shell.TextColor, "Name: ") + Shell.Colored(Shell.BrightColor, Game.ConsoleName(name)));
             shell.Print($"Players: {players} of {seats}", LineKind.Normal);
             shell.Print("Host: " + hostName, LineKind.Normal);
             shell.Print("In the session list: " + (listed ? "yes" : "no (private)") + (asks ? ", asks to join" : ""), LineKind.Normal);

@@ -113,7 +113,7 @@ namespace BubbleShell
             if (!sitting && Game.Ground(spot2 + Vector3.up * 1.5f, 50f, out float ground)) spot2.y = ground;
             // You end up facing the same way as the target.
             Move(sitting, spot2, p.Player.transform.eulerAngles.y);
-            shell.PrintRich(Shell.Colored("#8FE3D9", "Whoosh! Now beside ") + p.Name + Shell.Colored("#8FE3D9", "."));
+            shell.PrintRich(Shell.Colored(Shell.TextColor, "Whoosh! Now beside ") + p.Name + Shell.Colored(Shell.TextColor, "."));
             return null;
         }
 

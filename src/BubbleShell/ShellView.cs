@@ -244,10 +244,9 @@ namespace BubbleShell
             _bubbleLayer.gameObject.SetActive(bubbles && open);
             if (bubbles && open) MoveBubbles(height);
 
-            const string FpsColor = "#8FE3D9";
             // A zero or negative fps hides the box. The text changes only when the rounded value
             // does, so 59.6 shows as 60 fps.
-            var fpsText = fps > 0 ? Shell.Colored(FpsColor, string.Format("{0:0} fps", fps)) : null;
+            var fpsText = fps > 0 ? Shell.Colored(Shell.TextColor, string.Format("{0:0} fps", fps)) : null;
             if (fpsText != _fpsText)
             {
                 _fpsText = fpsText;

@@ -143,12 +143,11 @@ internal sealed class ShellWindow : MonoBehaviour
 
     private void Motd()
     {
-        var teal = "#5FA39E";
         var tip = Tips[UnityEngine.Random.Range(0, Tips.Length)];
-        _shell.PrintRich(Shell.Colored(teal, "  o   O  °") + "      " + Shell.Colored("#E0FFFA", "Bubble Shell 0.1.0"));
-        _shell.PrintRich(Shell.Colored(teal, " °  o    O") + "      " + Shell.Colored("#8FE3D9", "type help to see what it can do"));
+        _shell.PrintRich(Shell.Colored(Shell.DimColor, "  o   O  °") + "      " + Shell.Colored(Shell.BrightColor, "Bubble Shell 0.1.0"));
+        _shell.PrintRich(Shell.Colored(Shell.DimColor, " °  o    O") + "      " + Shell.Colored(Shell.TextColor, "type help to see what it can do"));
         // The tip goes through Escape because PrintRich reads markup.
-        _shell.PrintRich(Shell.Colored(teal, "  O   °  o") + "      " + Shell.Colored(teal, "tip: " + Shell.Escape(tip)));
+        _shell.PrintRich(Shell.Colored(Shell.DimColor, "  O   °  o") + "      " + Shell.Colored(Shell.DimColor, "tip: " + Shell.Escape(tip)));
         try
         {
             var path = Path.Combine(_shell.Folder, MotdFile);
@@ -516,8 +515,8 @@ internal sealed class ShellWindow : MonoBehaviour
             }
             else if (_input.Length > 0)
             {
-                _shell.PrintRich(Shell.Colored("#5FA39E", "o> ") + Shell.Colored("#E0FFFA", Shell.Escape(_input))
-                                 + Shell.Colored("#5FA39E", "^C"));
+                _shell.PrintRich(Shell.Colored(Shell.DimColor, Shell.Prompt) + Shell.Colored(Shell.BrightColor, Shell.Escape(_input))
+                                 + Shell.Colored(Shell.DimColor, "^C"));
                 SetInput("");
             }
             Typed();
@@ -1020,31 +1019,30 @@ internal sealed class ShellWindow : MonoBehaviour
     {
         var back = _scroll > 0 ? $"↓ {_scroll} newer (PageDown)   " : "";
         var stop = _shell.RunningJobs > 0 ? "Ctrl+C stops   " : "";
-        return Shell.Colored("#5FA39E", Shell.Escape(back + stop + "Bubble Shell 0.1.0"));
+        return Shell.Colored(Shell.DimColor, Shell.Escape(back + stop + "Bubble Shell 0.1.0"));
     }
 
     /// <summary>The input line, scrolled so the caret stays on it; caret gets the character position.</summary>
     private string InputText(out int caret)
     {
-        const string prompt = "o> ";
         // Not typing and empty: a hint stands in for the input. The caret position is returned but
         // not drawn, since the caret only shows while KeysToShell.
         if (!KeysToShell && _input.Length == 0)
         {
-            caret = prompt.Length;
+            caret = Shell.Prompt.Length;
             var key = S.ConsoleKey.Value switch
             {
                 KeyCode.BackQuote => "`",
                 KeyCode.None => null,
                 var other => other.ToString(),
             };
-            return Shell.Colored("#5FA39E", Shell.Escape(prompt +
+            return Shell.Colored(Shell.DimColor, Shell.Escape(Shell.Prompt +
                 (key != null ? "click here or press " + key + " to type" : "click here to type")));
         }
 
         // One column is left for the caret, and at least 4 characters always fit. Columns 80 gives
         // 76.
-        var fits = Math.Max(4, View.Columns - prompt.Length - 1);
+        var fits = Math.Max(4, View.Columns - Shell.Prompt.Length - 1);
         _caret = Mathf.Clamp(_caret, 0, _input.Length);
         // Keeps the caret inside the shown stretch from _shift to _shift + fits.
         if (_caret < _shift)
@@ -1064,9 +1062,9 @@ internal sealed class ShellWindow : MonoBehaviour
 
         // fits + 1 characters after the 3-character prompt fill the line to the edge: 3 + 77 = 80.
         var visible = _input.Substring(_shift, Math.Min(fits + 1, _input.Length - _shift));
-        caret = prompt.Length + _caret - _shift;
-        var ink = KeysToShell ? "#E0FFFA" : "#5FA39E";
-        return Shell.Colored("#5FA39E", prompt) + Shell.Colored(ink, Shell.Escape(visible));
+        caret = Shell.Prompt.Length + _caret - _shift;
+        var ink = KeysToShell ? Shell.BrightColor : Shell.DimColor;
+        return Shell.Colored(Shell.DimColor, Shell.Prompt) + Shell.Colored(ink, Shell.Escape(visible));
     }
 
     private void CountFps()
