@@ -26,31 +26,31 @@ namespace BubbleShell
 
             foreach (DictionaryEntry entry in table)
             {
-                // The entry layout is: [0] group, [1] usage, [2] help, [3] run, [4] complete.
+                // The entry layout is ShellLink's: mod (the group), usage, help, run, complete.
                 // Entries that are too short or have no run function are skipped without a
                 // message.
-                if (!(entry.Key is string name) || !(entry.Value is object[] o) || o.Length < 5) continue;
-                if (!(o[3] is Func<string[], string> run)) continue;
+                if (!(entry.Key is string name) || !(entry.Value is object[] fields) || fields.Length < ShellLink.Size) continue;
+                if (!(fields[ShellLink.RunIndex] is Func<string[], string> run)) continue;
 
                 var existing = shell.Find(name);
                 if (existing != null)
                 {
                     // If the existing command has the same group, it is taken to be this entry
                     // from an earlier pass and skipped quietly.
-                    if (existing.Group != (o[0] as string))
-                        Plugin.Log.LogWarning($"{o[0]} adds a command called {name}, but Bubble Shell has one already, so it's left out.");
+                    if (existing.Group != (fields[ShellLink.ModIndex] as string))
+                        Plugin.Log.LogWarning($"{fields[ShellLink.ModIndex]} adds a command called {name}, but Bubble Shell has one already, so it's left out.");
                     continue;
                 }
 
-                var complete = o[4] as Func<string[], int, string[]>;
+                var complete = fields[ShellLink.CompleteIndex] as Func<string[], int, string[]>;
                 shell.Register(new Command
                 {
                     Name = name,
-                    Group = o[0] as string ?? "Mods",
-                    Usage = o[1] as string ?? name,
-                    Help = o[2] as string ?? "",
+                    Group = fields[ShellLink.ModIndex] as string ?? "Mods",
+                    Usage = fields[ShellLink.UsageIndex] as string ?? name,
+                    Help = fields[ShellLink.HelpIndex] as string ?? "",
                     Run = (s, a) => { Show(s, run(Words(a))); return null; },
-                    Complete = complete == null ? (CommandComplete)null : (s, a, i) => complete(Words(a), i),
+                    Complete = complete == null ? null : (s, a, i) => complete(Words(a), i),
                 });
             }
         }

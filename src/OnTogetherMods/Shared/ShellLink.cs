@@ -31,7 +31,7 @@ internal static class ShellLink
     /// Missing or non-int data counts as 0, so the first call stores 1.
     /// </summary>
     public static void HandBackKeys() =>
-        AppDomain.CurrentDomain.SetData(HandBackKey, (int)(AppDomain.CurrentDomain.GetData(HandBackKey) is int n ? n : 0) + 1);
+        AppDomain.CurrentDomain.SetData(HandBackKey, (AppDomain.CurrentDomain.GetData(HandBackKey) is int n ? n : 0) + 1);
 
     public static int HandBackCount => AppDomain.CurrentDomain.GetData(HandBackKey) is int n ? n : 0;
 
