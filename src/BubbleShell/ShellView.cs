@@ -308,7 +308,7 @@ namespace BubbleShell
 
         void Restyle()
         {
-            var scale = (float)Scale;
+            var scale = Scale;
             var line = LineHeight;
             TMPro.TextMeshProUGUI[] texts = { _output, _input, _title, _fps };
             foreach (var text in texts)
