@@ -44,8 +44,6 @@ internal sealed class ShellWindow : MonoBehaviour
 
     private static ShellWindow _instance;
 
-    public ShellWindow() { }
-
     private Shell _shell;
     private ShellView _view;
     private ClickBlocker _blocker;
