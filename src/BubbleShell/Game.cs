@@ -117,12 +117,12 @@ namespace BubbleShell
             var me = MyMovement;
             if (me == null) return;
             // The character controller would push back against a jump it didn't make itself.
-            var body = me.GetComponent<CharacterController>();
-            var was = body != null && body.enabled;
-            if (body != null) body.enabled = false;
+            var controller = me.GetComponent<CharacterController>();
+            var was = controller != null && controller.enabled;
+            if (controller != null) controller.enabled = false;
             me.transform.position = position;
             me.transform.eulerAngles = new Vector3(0, yaw, 0);
-            if (body != null) body.enabled = was;
+            if (controller != null) controller.enabled = was;
         }
 
         /// <summary>Moves you seated, and the activity you sit at with you, keeping its place beside you.</summary>

@@ -89,11 +89,11 @@ namespace BubbleShell
                 string distance = p.IsMe || me == null ? "you"
                     : $"{Vector3.Distance(me.transform.position, p.Player.transform.position):0} m";
                 string seat = seatAnims.Contains(Game.AnimOf(p.Player)) ? "sitting" : "up";
-                string host_ = p.SteamId != 0 && p.SteamId == host ? " (host)" : "";
+                string hostMark = p.SteamId != 0 && p.SteamId == host ? " (host)" : "";
                 // Only the fixed-width prefix is escaped. p.Name is appended as it is, so it must
                 // already be rich text. The widths give, for example, " 3    13 m  sitting ".
                 shell.PrintRich(Shell.Colored(Shell.TextColor, Shell.Escape($"{n,2}  {distance,6}  {seat,-8}"))
-                    + p.Name + Shell.Colored(Shell.DimColor, host_));
+                    + p.Name + Shell.Colored(Shell.DimColor, hostMark));
                 n++;
             }
             return null;

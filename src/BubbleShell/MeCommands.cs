@@ -108,11 +108,11 @@ namespace BubbleShell
 
             // A few steps off to their right, standing on the ground: teleporting seated means
             // "drift along where we are", and we want somewhere you can walk to.
-            var spot2 = p.Player.transform.position + p.Player.transform.right * (sitting ? 1.6f : 1f);
+            var beside = p.Player.transform.position + p.Player.transform.right * (sitting ? 1.6f : 1f);
             // If Ground finds nothing, the spot keeps the target's own height.
-            if (!sitting && Game.Ground(spot2 + Vector3.up * 1.5f, 50f, out float ground)) spot2.y = ground;
+            if (!sitting && Game.Ground(beside + Vector3.up * 1.5f, 50f, out float ground)) beside.y = ground;
             // You end up facing the same way as the target.
-            Move(sitting, spot2, p.Player.transform.eulerAngles.y);
+            Move(sitting, beside, p.Player.transform.eulerAngles.y);
             shell.PrintRich(Shell.Colored(Shell.TextColor, "Whoosh! Now beside ") + p.Name + Shell.Colored(Shell.TextColor, "."));
             return null;
         }

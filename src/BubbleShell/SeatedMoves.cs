@@ -62,18 +62,18 @@ namespace BubbleShell
         private static HashSet<Collider> At(PlayerFocusController me, Vector3 position)
         {
             HashSet<Collider> areas = new HashSet<Collider>();
-            CharacterController box = me.GetComponent<CharacterController>();
-            if (box == null)
+            CharacterController controller = me.GetComponent<CharacterController>();
+            if (controller == null)
             {
                 return areas;
             }
 
-            float r = box.radius;
-            Vector3 c = position + box.center;
+            float r = controller.radius;
+            Vector3 c = position + controller.center;
             // This is the distance from the capsule's centre to each end sphere's centre, and it
             // is zero when the height is no more than twice the radius. Example: height 2 and
             // radius 0.5 give 0.5, so the sphere centres sit 0.5 above and below c.
-            float half = Mathf.Max(0f, box.height / 2f - r);
+            float half = Mathf.Max(0f, controller.height / 2f - r);
             // ~0 tests every layer, and Collide returns triggers whatever the physics default is.
             foreach (Collider hit in Physics.OverlapCapsule(
                 c + Vector3.up * half, c - Vector3.up * half, r, ~0, QueryTriggerInteraction.Collide))
@@ -99,7 +99,7 @@ namespace BubbleShell
             // not reported as left.
             HashSet<Collider> here = At(me, me.transform.position);
 
-            CharacterController box = me.GetComponent<CharacterController>();
+            CharacterController controller = me.GetComponent<CharacterController>();
             PlayerAreaChecker checker =
                 me.GetComponent<PlayerAreaChecker>() ?? me.GetComponentInChildren<PlayerAreaChecker>();
             int left = 0;
@@ -117,9 +117,9 @@ namespace BubbleShell
                 {
                     checker.gameObject.SendMessage("OnTriggerExit", area, SendMessageOptions.DontRequireReceiver);
                 }
-                if (box != null)
+                if (controller != null)
                 {
-                    area.gameObject.SendMessage("OnTriggerExit", box, SendMessageOptions.DontRequireReceiver);
+                    area.gameObject.SendMessage("OnTriggerExit", controller, SendMessageOptions.DontRequireReceiver);
                 }
                 // The area is counted even when neither message could be sent.
                 left++;

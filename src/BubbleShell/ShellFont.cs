@@ -51,8 +51,8 @@ namespace BubbleShell
             {
                 // The fallback lets characters Monogram lacks draw in the game's font. The flag is
                 // set only once that font exists, so each call tries again until it does.
-                var board = OnTogetherMods.Shared.PlayerNames.NameTagFont();
-                if (board != null) { _fallbackAdded = true; _font.fallbackFontAssetTable = new System.Collections.Generic.List<TMP_FontAsset> { board }; }
+                var nameTagFont = OnTogetherMods.Shared.PlayerNames.NameTagFont();
+                if (nameTagFont != null) { _fallbackAdded = true; _font.fallbackFontAssetTable = new System.Collections.Generic.List<TMP_FontAsset> { nameTagFont }; }
             }
 
             // The crisp face wants point sampling on its atlases. Reset only when it changed.

@@ -582,9 +582,9 @@ internal sealed class ShellWindow : MonoBehaviour
     private void Complete()
     {
         // Only the text before the caret is completed; what follows is put back after it.
-        var word = _input.Substring(0, _caret);
+        var before = _input.Substring(0, _caret);
         var rest = _input.Substring(_caret);
-        var completed = _shell.Complete(word, out var options);
+        var completed = _shell.Complete(before, out var options);
         if (options.Count > 0)
         {
             PrintOptions(options);
