@@ -446,10 +446,9 @@ namespace BubbleShell
                 for (var x = 0; x < size; x++)
                 {
                     var c = row[x];
-                    pixels[y * size + x] = c == 'W'
+                    pixels[y * size + x] = c == 'W' || c == 'L'
                         ? new Color32(255, 255, 255, 255)
-                        : c == 'L' ? new Color32(255, 255, 255, 255)
-                                   : new Color32(255, 255, 255, 0);
+                        : new Color32(255, 255, 255, 0);
                 }
             }
 
